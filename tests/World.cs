@@ -49,7 +49,8 @@ static class World
         foreach (var p in new[] { GameWorld.Local, GameWorld.Other })
         {
             p.health = 100; p.isPlayerDead = false; p.criticallyInjured = false;
-            p.currentlyHeldObjectServer = null; p.sprintMeter = 1f;
+            p.currentlyHeldObjectServer = null; p.isHoldingObject = false; p.sprintMeter = 1f;
+            System.Array.Clear(p.ItemSlots);
         }
         Host.Do("look 0 0");
         Me.transform.position = Vector3.zero;
