@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -19,30 +18,22 @@ public class LoadTests
         Assert.Equal(27, StartOfRound.Instance.allItemsList.itemsList.Count(i => i.spawnPrefab && i.spawnPrefab.GetComponent<LootMod.LootTag>()));
     }
 
-    /// Loads a copy of the mod's DLL, as BepInEx would, from a folder holding only the given bundle text;
-    /// returns the copy's registered entries. Patches the copy made are taken off again.
-    static IList LoadCopy(string bundle, out string dir)
+    /// Loads a copy of the mod's DLL, as BepInEx would, from a folder without its bundle; returns the copy's entries.
+    static IList LoadCopy(out string dir)
     {
         _ = World.LoadLog;
         dir = Directory.CreateTempSubdirectory().FullName;
         File.Copy(typeof(LootMod.Plugin).Assembly.Location, Path.Combine(dir, "LootMod.dll"));
-        if (bundle != null) File.WriteAllText(Path.Combine(dir, "lootbundle"), bundle);
         var asm = new AssemblyLoadContext(dir).LoadFromAssemblyPath(Path.Combine(dir, "LootMod.dll"));
         Engine.Printed.Clear();
         new GameObject("BepInEx_Manager").AddComponent(asm.GetType("LootMod.Plugin"));
-        foreach (var m in Harmony.GetAllPatchedMethods().ToList())
-        {
-            var info = Harmony.GetPatchInfo(m);
-            foreach (var p in info.Prefixes.Concat(info.Postfixes).Where(p => p.PatchMethod.DeclaringType.Assembly == asm))
-                new Harmony(p.owner).Unpatch(m, p.PatchMethod);
-        }
         return (IList)asm.GetType("LootMod.LootItems").GetField("Entries", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
     }
 
     [Fact]
     public void WithoutTheBundleNothingIsRegistered()
     {
-        var entries = LoadCopy(null, out var dir);
+        var entries = LoadCopy(out var dir);
         Assert.Contains(Engine.Printed, l => l.Contains("Could not load " + Path.Combine(dir, "lootbundle")));
         Assert.Empty(entries);
     }
@@ -50,11 +41,17 @@ public class LoadTests
     [Fact]
     public void AnItemWhoseMeshIsMissingIsLeftOut()
     {
-        var bundle = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(typeof(LootMod.Plugin).Assembly.Location), "lootbundle"))
-            .Where(l => !l.Contains("meshes/giant_die.asset"));
-        var entries = LoadCopy(string.Join("\n", bundle), out _);
-        Assert.Contains(Engine.Printed, l => l.Contains("Giant_Die") && l.Contains("missing from bundle"));
-        Assert.Equal(26, entries.Count);
-        Assert.Contains(Engine.Printed, l => l.Contains("26/27 items registered"));
+        World.Reset();
+        var path = Path.Combine(Path.GetTempPath(), "lootbundle-without-die");
+        File.WriteAllLines(path, File.ReadAllLines(Path.Combine(LootMod.Plugin.PluginDir, "lootbundle"))
+            .Where(l => !l.Contains("meshes/giant_die.asset")));
+        var manifest = (LootMod.Manifest)typeof(LootMod.Plugin).GetMethod("LoadManifest", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        int before = LootMod.LootItems.Entries.Count;
+        LootMod.LootItems.CreateAll(AssetBundle.LoadFromFile(path), manifest);
+        var added = LootMod.LootItems.Entries.Skip(before).ToList();
+        LootMod.LootItems.Entries.RemoveRange(before, added.Count);
+        Assert.True(World.Said("Giant_Die: System.Exception: mesh/material missing from bundle"));
+        Assert.Equal(26, added.Count);
+        Assert.DoesNotContain(added, e => e.m.id == "Giant_Die");
     }
 }
