@@ -268,7 +268,8 @@ namespace LootMod
             Vector3 seg60 = tag.path[i + 1] - tag.path[i];
             if (tag.behaviour == "throw" && seg60.sqrMagnitude > 1e-6f)
             {
-                tag.lastDir = seg60.normalized;
+                // The step appended onto the landing spot is not flight, so it leaves the travel direction as it was.
+                if (i < tag.path.Count - 2) tag.lastDir = seg60.normalized;
                 // Only the owner checks for hits along the segment.
                 if (__instance.IsOwner) DartHit.Check(__instance, tag, tag.path[i], tag.path[i + 1]);
                 t.rotation = tag.disc

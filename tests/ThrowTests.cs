@@ -22,13 +22,17 @@ public class ThrowTests
     [Fact]
     public void ThrownDieLandsOnTheFaceItRolled()
     {
-        var die = Throw("Giant_Die");
-        var line = Engine.Printed.Last(l => l.Contains("Giant Die landed: face"));
-        int face = int.Parse(Regex.Match(line, @"face (\d)").Groups[1].Value);
+        GrabbableObject die = null;
+        int face = 0;
+        for (int i = 0; i < 6 && face == 0; i++) // face 0 is upright: look for a tilted one
+        {
+            die = Throw("Giant_Die", walkTo: $"0 {-i}");
+            face = int.Parse(Regex.Match(Engine.Printed.Last(l => l.Contains("Giant Die landed: face")), @"face (\d)").Groups[1].Value);
+        }
         var faces = new[] { new Vector3(0, 0, 0), new(90, 0, 0), new(180, 0, 0), new(-90, 0, 0), new(0, 0, 90), new(0, 0, -90) };
         var upSide = Quaternion.Inverse(Quaternion.Euler(faces[face])) * Vector3.up;
         Near(Vector3.up, die.transform.rotation * upSide);
-        Assert.InRange(die.transform.position.z, 4f, 8f);
+        Assert.InRange(die.transform.position.z - World.Me.transform.position.z, 5f, 6.5f);
         Assert.Equal(0.15f, die.transform.position.y, 0.02f);
     }
 
@@ -47,19 +51,15 @@ public class ThrowTests
     [Fact]
     public void ThrownDartHitsTheEnemyAndThePlayerItPassesOnceAndSticksInTheWall()
     {
-        World.Reset();
+        var dart = World.Spawn("Lawn_Dart", hold: true);
         Host.Do("enemy");
         var bug = Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None).Single();
-        Host.Do("spawn Lawn_Dart 40");
-        Host.Wait(1f);
-        Host.Do("grab 1");
         Host.Do("use");
         Host.Wait(2f);
         Assert.Equal(2, bug.enemyHP);
         Assert.Equal(80, GameWorld.Other.health);
         Assert.Equal(100, World.Me.health);
 
-        var dart = Host.Items().Single();
         Host.Do("grab 1");
         Host.Do("walk 0 8");
         Host.Do("use");
@@ -70,7 +70,7 @@ public class ThrowTests
         Assert.True(along.z > 0.9f && along.y < -0.1f && Mathf.Abs(along.x) < 0.01f, along.ToString());
     }
 
-    [Fact(Skip = "Mod fault: Patches.cs ThrowFlightPatch.Fly sets tag.lastDir on the appended arc-end→landing-spot segment (straight down), so GrenadeLandPatch's floor branch always gives pitch 90, never the flight's (min 55).")]
+    [Fact]
     public void DartInTheFloorLeansAlongItsFlight()
     {
         var dart = Throw("Lawn_Dart");

@@ -48,7 +48,7 @@ static class World
         foreach (var e in Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None)) Object.Destroy(e.gameObject);
         foreach (var p in new[] { GameWorld.Local, GameWorld.Other })
         {
-            p.health = 100; p.isPlayerDead = false; p.criticallyInjured = false;
+            p.health = 100; p.isPlayerDead = false; p.isPlayerControlled = true; p.criticallyInjured = false;
             p.currentlyHeldObjectServer = null; p.isHoldingObject = false; p.sprintMeter = 1f;
             System.Array.Clear(p.ItemSlots);
         }
