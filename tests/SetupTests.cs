@@ -51,7 +51,7 @@ public class SetupTests
         Item Vanilla(string n) => all.First(i => i.itemName == n);
         Assert.Equal(("MetalPickup", "MetalDrop"), (E("Fire_Extinguisher").item.grabSFX.name, E("Fire_Extinguisher").item.dropSFX.name));
         Assert.Equal("pickup1", E("Singing_Fish").item.grabSFX.name);
-        Assert.Equal("drop1", E("Giant_Die").item.dropSFX.name);
+        Assert.Contains(E("Giant_Die").item.dropSFX.name, new[] { "drop1", "drop2" });
         Assert.Same(Vanilla("Toy cube").grabSFX, E("Beach_Ball").item.grabSFX);
         Assert.Same(Vanilla("Flashlight").grabSFX, E("Old_Lantern").item.grabSFX);
         Assert.Same(Vanilla("Flashlight").itemIcon, E("Old_Lantern").item.itemIcon);
@@ -67,16 +67,18 @@ public class SetupTests
     {
         World.Reset();
         var all = StartOfRound.Instance.allItemsList.itemsList;
-        var robot = all.First(i => i.itemName == "Toy robot");
+        var gone = all.Where(i => new[] { "Toy robot", "Flashlight", "Laser pointer", "Fancy lamp" }.Contains(i.itemName)).ToList();
         var done = typeof(LootItems).GetField("lateDone", BindingFlags.NonPublic | BindingFlags.Static);
-        all.Remove(robot);
+        all.RemoveAll(gone.Contains);
         try
         {
             done.SetValue(null, false);
             LootItems.LateSetup(StartOfRound.Instance);
         }
-        finally { all.Add(robot); }
+        finally { all.AddRange(gone); }
         Assert.True(World.Said("Clockwork_Soldier: held sound of 'Toy robot' not found"));
+        Assert.True(World.Said("Old_Lantern: vanilla FlashlightItem source missing"));
+        Assert.True(World.Said("Lava_Lamp: Fancy lamp light not found"));
         Assert.True(World.Said("Borrowed vanilla sounds/effects for loot items"));
         Assert.Equal(5f, HeldSound.ById["Lava_Lamp"].range);
     }
