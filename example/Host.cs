@@ -167,7 +167,7 @@ public static class Host
     {
         int n = Array.IndexOf(Items(), g) + 1;
         var p = g.transform.position;
-        var r = g.transform.eulerAngles;
+        var r = g.transform.eulerAngles + Vector3.zero;
         string state = g.isPocketed ? " pocketed" : g.isHeld ? " held" : "";
         return $"{n}. {Id(g)} ${g.scrapValue} at ({p.x:0.00}, {p.y:0.00}, {p.z:0.00}) rot ({r.x:0}, {r.y:0}, {r.z:0}){state}";
     }
