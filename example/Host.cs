@@ -130,11 +130,13 @@ public static class Host
                 return null;
             case "walk":
                 if (a.Length < 3) return "walk <x> <z>";
-                var to = new Vector3(F(a[1]), Me.transform.position.y, F(a[2]));
-                while (Vector3.Distance(Me.transform.position, to) > 0.01f)
+                var to = new Vector3(F(a[1]), 0, F(a[2]));
+                for (var p = Me.transform.position; Vector3.Distance(new Vector3(p.x, 0, p.z), to) > 0.01f; p = Me.transform.position)
                 {
-                    var step = Vector3.MoveTowards(Me.transform.position, to, 4f * Frame);
-                    Me.thisController.velocity = (step - Me.transform.position) / Frame;
+                    // the feet follow the level's surface, stepping up at most half a metre
+                    var step = Vector3.MoveTowards(new Vector3(p.x, 0, p.z), to, 4f * Frame);
+                    step.y = GameWorld.FloorBelow(step + Vector3.up * (p.y + 0.2f)).y;
+                    Me.thisController.velocity = (step - p) / Frame;
                     Me.transform.position = step;
                     Engine.Tick(Frame);
                 }
@@ -142,7 +144,7 @@ public static class Host
                 return null;
             case "enemy":
                 var f = Me.transform.forward;
-                var enemy = GameWorld.SpawnEnemy(a.Length > 1 ? a[1] : "plain", Me.transform.position + f * 2.5f);
+                var enemy = GameWorld.SpawnEnemy(a.Length > 1 ? a[1] : "plain", GameWorld.FloorBelow(Me.transform.position + f * 2.5f));
                 if (enemy == null) return "no such enemy: " + a[1];
                 Console.WriteLine($"{enemy.name} at {enemy.transform.position}");
                 return null;
