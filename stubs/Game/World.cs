@@ -34,6 +34,8 @@ public static class GameWorld
         Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f));
         Box("Wall", new Vector3(0f, 3f, 12f), new Vector3(20f, 6f, 0.5f));
         Box("Ledge", new Vector3(-8f, 1.25f, 5f), new Vector3(4f, 2.5f, 4f));
+        // a ramp up to the ledge: its top runs from (-1, 0) to (-6, 2.5) in x and y
+        Box("Ramp", new Vector3(-3.545f, 1.161f, 5f), new Vector3(5.7f, 0.2f, 3f), Quaternion.Euler(0f, 0f, -26.57f));
 
         Local = Player(0, "Player 0", Vector3.zero);
         Other = Player(1, "Player 1", new Vector3(0f, 0f, 2.5f));
@@ -117,10 +119,10 @@ public static class GameWorld
         return go;
     }
 
-    static void Box(string name, Vector3 centre, Vector3 size)
+    static void Box(string name, Vector3 centre, Vector3 size, Quaternion? rotation = null)
     {
         var go = new GameObject(name) { layer = 8 };
-        go.transform.position = centre;
+        go.transform.SetPositionAndRotation(centre, rotation ?? Quaternion.identity);
         go.AddComponent<BoxCollider>().size = size;
     }
 
