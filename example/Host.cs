@@ -84,7 +84,7 @@ public static class Host
                 int value = a.Length > 2 ? int.Parse(a[2]) : (int)(UnityEngine.Random.Range(item.minValue, item.maxValue) * 0.4f);
                 var cam = Me.gameplayCamera.transform;
                 var fwd = new Vector3(cam.forward.x, 0, cam.forward.z).normalized;
-                var spawned = GameWorld.SpawnItem(item, Me.transform.position + fwd * 1.5f + Vector3.up, value);
+                var spawned = GameWorld.SpawnItem(item, GameWorld.FloorBelow(Me.transform.position + fwd * 1.5f) + Vector3.up * item.verticalOffset, value);
                 Console.WriteLine("spawned " + Describe(spawned));
                 return null;
             case "list":

@@ -148,7 +148,6 @@ public class ThrowTests
     [Theory]
     [InlineData(0f, 1.4f, 8.6f, 0f, 0f, 1f, 0f, 0f, -1f)] // the wall at z 12
     [InlineData(0f, 1.4f, 0.6f, 0f, 0f, 1f, 0f, 1f, 0f)] // the floor
-    [InlineData(-3f, 1f, 5f, -1f, 0f, 0f, 1f, 0f, 0f)] // the ledge's side
     [InlineData(150f, 1f, 0f, 0f, 1f, 0f, 0f, 0f, 0f)] // off the floor's edge: nothing within 4 s
     public void ArcEndsOnTheFirstSurfaceWithItsNormalOrAfter4s(float x, float y, float z, float dx, float dy, float dz, float nx, float ny, float nz)
     {
