@@ -47,7 +47,9 @@ public static class Host
     {
         var a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (a.Length == 0) return false;
-        string error = Run(a);
+        string error;
+        try { error = Run(a); }
+        catch (FormatException) { error = "not a number in: " + line.Trim(); }
         if (error != null) { Console.WriteLine(error); return false; }
         Engine.Tick(Frame);
         return true;
@@ -107,6 +109,7 @@ public static class Host
                 Me.PocketHeld();
                 return null;
             case "equip":
+                if (!Me.ItemSlots.Any(i => i && i.isPocketed)) return "nothing in a pocket";
                 Me.EquipPocketed();
                 return null;
             case "use":
