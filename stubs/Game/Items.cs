@@ -47,7 +47,7 @@ public class Battery
 public class ScanNodeProperties : MonoBehaviour
 {
     public string headerText, subText;
-    public int nodeType, maxRange, minRange, scrapValue;
+    public int nodeType, maxRange, minRange;
     public bool requiresLineOfSight;
 }
 
@@ -58,7 +58,6 @@ public class GrabbableObject : NetworkBehaviour
     public MeshRenderer mainObjectRenderer;
     public bool isHeld, isHeldByEnemy, isPocketed, hasBeenHeld, isBeingUsed, deactivated, itemUsedUp;
     public PlayerControllerB playerHeldBy;
-    public Transform parentObject;
     // A new item lands once on its first frame; the player's DiscardHeldObject starts a real fall.
     public bool hasHitGround, reachedFloorTarget;
     public float fallTime = 1f;
@@ -190,7 +189,6 @@ public class GrabbableObject : NetworkBehaviour
         var node = GetComponentInChildren<ScanNodeProperties>(true);
         if (!node) return;
         node.subText = $"Value: ${setValueTo}";
-        node.scrapValue = setValueTo;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

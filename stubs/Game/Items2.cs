@@ -253,7 +253,6 @@ public class WhoopieCushionItem : GrabbableObject
 public class SprayPaintItem : GrabbableObject
 {
     public ParticleSystem sprayParticle;
-    public AudioSource sprayAudio;
     public AudioClip spraySFX, sprayCanEmptySFX;
 }
 
@@ -262,7 +261,6 @@ public class AnimatedItem : GrabbableObject
     public AudioClip grabAudio;
     public bool loopGrabAudio;
     public float noiseRange, noiseLoudness;
-    public AudioSource itemAudio;
 }
 
 public class ShotgunItem : GrabbableObject

@@ -14,7 +14,7 @@ namespace GameNetcodeStuff
         public int health = 100;
         public bool isPlayerDead, isPlayerControlled = true, criticallyInjured, inAnimationWithEnemy;
         public float sprintMeter = 1f;
-        public float poisonSpeed, poisonInertia = 0.1f, drunkness, drunknessSpeed = 1f, drunknessInertia = 0.1f;
+        public float poisonSpeed, poisonInertia = 0.1f, drunknessSpeed = 1f, drunknessInertia = 0.1f;
         public bool increasingPoisonThisFrame, increasingDrunknessThisFrame;
         public bool equippedUsableItemQE, isHoldingObject;
         public GrabbableObject currentlyHeldObjectServer;
@@ -87,7 +87,6 @@ namespace GameNetcodeStuff
             g.hasBeenHeld = g.isHeld = true;
             g.isPocketed = false;
             g.playerHeldBy = this;
-            g.parentObject = localItemHolder;
             g.fallTime = 1f;
             g.hasHitGround = g.reachedFloorTarget = false;
             currentlyHeldObjectServer = g;
@@ -106,7 +105,6 @@ namespace GameNetcodeStuff
             if (!g) return;
             g.DiscardItem();
             g.playerHeldBy = null;
-            g.parentObject = null;
             g.transform.SetParent(null, true);
             g.isHeld = g.isPocketed = false;
             g.startFallingPosition = g.transform.position;
@@ -164,7 +162,6 @@ namespace GameNetcodeStuff
         {
             if (!increasingDrunknessThisFrame) drunknessInertia = Mathf.MoveTowards(drunknessInertia, 0.1f, Time.deltaTime * 0.5f);
             if (!increasingPoisonThisFrame) poisonInertia = Mathf.MoveTowards(poisonInertia, 0.1f, Time.deltaTime * 0.5f);
-            drunkness = Mathf.Clamp01((drunknessInertia - 0.1f) / 2.9f);
             increasingDrunknessThisFrame = increasingPoisonThisFrame = false;
         }
     }
@@ -172,7 +169,7 @@ namespace GameNetcodeStuff
 
 public enum CauseOfDeath { Unknown, Bludgeoning, Blast, Crushing }
 
-public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+public enum ScreenShakeType { Small, Big }
 
 public class EnemyType : ScriptableObject
 {

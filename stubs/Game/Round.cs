@@ -21,7 +21,6 @@ public class SpawnableItemWithRarity
 {
     public Item spawnableItem;
     public int rarity;
-    public SpawnableItemWithRarity() { }
     public SpawnableItemWithRarity(Item spawnableItem, int rarity) { this.spawnableItem = spawnableItem; this.rarity = rarity; }
 }
 

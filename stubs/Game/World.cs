@@ -233,7 +233,6 @@ public static class GameWorld
             var can = Vanilla<SprayPaintItem>(name, false, 0, 0, "Metal");
             can.itemProperties.holdButtonUse = true;
             can.itemProperties.toolTips = new[] { "Spray : [LMB]" };
-            can.sprayAudio = can.GetComponent<AudioSource>();
             can.spraySFX = Clip(spray);
             can.sprayCanEmptySFX = Clip(empty);
             can.sprayParticle = Child(can.gameObject, "SprayParticle", new Vector3(0f, 0.1f, 0.2f)).AddComponent<ParticleSystem>();
@@ -286,7 +285,6 @@ public static class GameWorld
         robot.loopGrabAudio = true;
         robot.noiseRange = 20f;
         robot.noiseLoudness = 0.6f;
-        robot.itemAudio = robot.GetComponent<AudioSource>();
     }
 
     static void Flashlight(string name, Color color, float usage, string tip)

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode

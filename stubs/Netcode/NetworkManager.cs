@@ -58,7 +58,7 @@ namespace Unity.Netcode
         internal ulong nextId = 1;
     }
 
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced }
 
     public class CustomMessagingManager
     {

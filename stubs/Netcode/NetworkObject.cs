@@ -23,11 +23,6 @@ namespace Unity.Netcode
 
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
 
-        public void Despawn(bool destroy = true)
-        {
-            Leave();
-            if (destroy) Destroy(gameObject);
-        }
 
         void OnDestroy() => Leave();
 
@@ -47,8 +42,6 @@ namespace Unity.Netcode
         public ulong NetworkObjectId => NetworkObject.NetworkObjectId;
         public bool IsSpawned => NetworkObject && NetworkObject.IsSpawned;
         public bool IsServer => NetworkManager && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager && NetworkManager.IsClient;
         public bool IsOwner => NetworkObject && NetworkManager && NetworkObject.OwnerClientId == NetworkManager.LocalClientId;
     }
 

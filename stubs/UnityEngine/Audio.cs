@@ -11,9 +11,9 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, AIFF = 2, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
+    public enum AudioType { OGGVORBIS = 14 }
+    public enum AudioRolloffMode { Linear = 1, Custom = 2 }
+    public enum AudioSourceCurveType { CustomRolloff = 0 }
 
     // Samples are kept interleaved, channel by channel.
     public sealed class AudioClip : Object
@@ -58,7 +58,7 @@ namespace UnityEngine
         public AudioClip clip;
         public float volume = 1f, pitch = 1f;
         public bool loop, playOnAwake = true;
-        public float spatialBlend, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f;
+        public float spatialBlend, dopplerLevel = 1f, maxDistance = 500f;
         public AudioRolloffMode rolloffMode;
         public AudioMixerGroup outputAudioMixerGroup;
         [SerializeField] AnimationCurve[] curves = new AnimationCurve[4];

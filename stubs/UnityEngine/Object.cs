@@ -25,7 +25,6 @@ namespace UnityEngine
             set { if (this is Component c && c.gameObject is not null) ((Object)c.gameObject).objectName = value; else objectName = value; }
         }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         public override string ToString() => $"{name} ({GetType().Name})";
 
         // A destroyed object compares equal to null, as in Unity (`x is null` stays false).
@@ -67,7 +66,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) =>
             live.Where(o => o is T && InScene(o, findObjectsInactive == FindObjectsInactive.Include)).Cast<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 
         static bool InScene(Object o, bool inactive)
         {
@@ -96,9 +94,8 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        None = 0, DontSave = 52
     }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 }

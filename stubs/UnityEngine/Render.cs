@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
@@ -65,7 +65,6 @@ namespace UnityEngine
                 if (m_Mesh && !ownMesh) { m_Mesh = m_Mesh.Copy(); ownMesh = true; }
                 return m_Mesh;
             }
-            set { m_Mesh = value; ownMesh = true; }
         }
     }
 
@@ -77,11 +76,6 @@ namespace UnityEngine
         readonly HashSet<Material> instances = new();   // materials this renderer made for itself
 
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
-        public Material sharedMaterial
-        {
-            get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set => m_Materials = new[] { value };
-        }
         public Material[] materials
         {
             get
@@ -96,34 +90,24 @@ namespace UnityEngine
             }
             set => sharedMaterials = value;
         }
-        public Material material
-        {
-            get { var m = materials; return m.Length > 0 ? m[0] : null; }
-            set => sharedMaterial = value;
-        }
     }
 
     public class MeshRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
 
-    public class Shader : Object
-    {
-        public static Shader Find(string name) => new Shader { name = name };
-    }
+    public class Shader : Object { }
 
     // Every material starts with _BaseColor white and _EmissiveColor black.
     public class Material : Object
     {
         public Shader shader;
         Dictionary<string, object> props = new() { ["_BaseColor"] = Color.white, ["_EmissiveColor"] = Color.black };
-        public Material(Shader shader) { this.shader = shader; }
         public Material(Material source) { name = source.name; shader = source.shader; props = new(source.props); }
         internal Material(string name) { this.name = name; }
         public bool HasProperty(string name) => props.ContainsKey(name);
         public void SetColor(string name, Color value) => props[name] = value;
         public Color GetColor(string name) => props.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetTexture(string name, Texture value) => props[name] = value;
-        public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
     }
 
     public class Texture2D : Texture
@@ -133,8 +117,8 @@ namespace UnityEngine
         public Texture2D(int width, int height) { }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None = 0 }
 
     public class Light : Behaviour
     {
@@ -291,7 +275,7 @@ namespace UnityEngine
         public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
-    // Evaluates linearly between keys, holding the end values outside them.
+    // Holds its keys sorted by time.
     public class AnimationCurve
     {
         Keyframe[] k;
@@ -299,15 +283,6 @@ namespace UnityEngine
         public Keyframe[] keys { get => (Keyframe[])k.Clone(); set => k = value.OrderBy(x => x.time).ToArray(); }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
             => new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public float Evaluate(float time)
-        {
-            if (k.Length == 0) return 0;
-            if (time <= k[0].time) return k[0].value;
-            for (int i = 1; i < k.Length; i++)
-                if (time <= k[i].time)
-                    return k[i - 1].value + (k[i].value - k[i - 1].value) * (time - k[i - 1].time) / (k[i].time - k[i - 1].time);
-            return k[^1].value;
-        }
     }
 
     // Parameters only: nothing is animated.
@@ -315,7 +290,5 @@ namespace UnityEngine
     {
         readonly Dictionary<string, bool> bools = new();
         public void SetBool(string name, bool value) => bools[name] = value;
-        public bool GetBool(string name) => bools.TryGetValue(name, out bool v) && v;
-        public void SetTrigger(string name) => bools[name] = true;
     }
 }
