@@ -1,3 +1,4 @@
+using static World;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,8 +12,6 @@ using Object = UnityEngine.Object;
 
 public class StateTests
 {
-    static void Do(params string[] lines) { foreach (var l in lines) Assert.True(Host.Do(l), l); }
-    static int Count(string part) => Engine.Printed.Count(l => l.Contains(part));
     static GrabbableObject Last => Host.Items().Last();
     static float Yaw(GrabbableObject g) => g.transform.eulerAngles.y;
     static float Moved(Vector3[] a, Vector3[] b) => a.Zip(b, Vector3.Distance).Max();

@@ -1,3 +1,4 @@
+using static World;
 using System.Collections.Generic;
 using System.Linq;
 using LootModExample;
@@ -7,8 +8,6 @@ using Object = UnityEngine.Object;
 
 public class UseTests
 {
-    static void Do(params string[] lines) { foreach (var l in lines) Assert.True(Host.Do(l), l); }
-    static int Count(string part) => Engine.Printed.Count(l => l.Contains(part));
     static T Donor<T>(string name) => StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == name).spawnPrefab.GetComponent<T>();
     static bool Same(Vector3[] a, Vector3[] b) => a.Zip(b).All(p => p.First == p.Second);
     static EnemyAI Enemy(string kind = "plain") { Do("enemy " + kind); return Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None).Single(); }

@@ -70,4 +70,6 @@ static class World
     }
 
     public static bool Said(string part) => Engine.Printed.Any(l => l.Contains(part));
+    public static int Count(string part) => Engine.Printed.Count(l => l.Contains(part));
+    public static void Do(params string[] lines) { foreach (var l in lines) Assert.True(Host.Do(l), l); }
 }
