@@ -95,14 +95,11 @@ namespace UnityEngine
     public class MeshRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
 
-    public class Shader : Object { }
-
     // Every material starts with _BaseColor white and _EmissiveColor black.
     public class Material : Object
     {
-        public Shader shader;
         Dictionary<string, object> props = new() { ["_BaseColor"] = Color.white, ["_EmissiveColor"] = Color.black };
-        public Material(Material source) { name = source.name; shader = source.shader; props = new(source.props); }
+        public Material(Material source) { name = source.name; props = new(source.props); }
         internal Material(string name) { this.name = name; }
         public bool HasProperty(string name) => props.ContainsKey(name);
         public void SetColor(string name, Color value) => props[name] = value;
