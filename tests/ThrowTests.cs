@@ -95,7 +95,6 @@ public class ThrowTests
             // Lands at z ≈ 5.2: player 1 (z 2.5) is inside 3 m, player 0 (z -0.5) inside 6.5 m; both beyond the manifest's 2 and 5.
             Assert.True(World.Said("Player 1 died (Blast)"));
             Assert.Equal(50, World.Me.health);
-            GameWorld.Other.isPlayerControlled = true;
             return;
         }
     }

@@ -164,18 +164,14 @@ public class UseTests
     [Fact]
     public void AHeavyDropShakesMakesNoiseAndDustAndFromTheLedgeCrushesWhatIsUnderIt()
     {
-        try
-        {
-            var (bug, spot) = DropSandbag(true, "plain");
-            World.Me.transform.position = spot;
-            Do("wait 1");
-            Assert.True(World.Said("camera shake"));
-            Assert.True(World.Said("range 25, loudness 1"));
-            Assert.Contains(Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None), p => p.isPlaying);
-            Assert.True(bug.isEnemyDead);
-            Assert.True(World.Said("Player 0 died (Crushing)"));
-        }
-        finally { World.Me.isPlayerControlled = true; }
+        var (bug, spot) = DropSandbag(true, "plain");
+        World.Me.transform.position = spot;
+        Do("wait 1");
+        Assert.True(World.Said("camera shake"));
+        Assert.True(World.Said("range 25, loudness 1"));
+        Assert.Contains(Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None), p => p.isPlaying);
+        Assert.True(bug.isEnemyDead);
+        Assert.True(World.Said("Player 0 died (Crushing)"));
     }
 
     [Fact]
