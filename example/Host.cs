@@ -122,9 +122,9 @@ public static class Host
                 Me.InteractLeftRight(false);
                 return null;
             case "kick":
-                var ball = Item(a);
-                if (ball == null) return "no such item";
-                ball.ActivatePhysicsTrigger(Me.GetComponent<Collider>());
+                var touched = Item(a)?.GetComponentInChildren<GrabbableObjectPhysicsTrigger>();
+                if (touched == null) return "nothing to touch on that item";
+                touched.OnTriggerEnter(Me.GetComponent<Collider>());
                 return null;
             case "look":
                 if (a.Length < 3) return "look <yaw> <pitch>";

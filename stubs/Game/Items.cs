@@ -224,7 +224,8 @@ public class GrabbableObjectPhysicsTrigger : MonoBehaviour
 {
     public GrabbableObject itemScript;
 
-    void OnTriggerEnter(Collider other)
+    // What touches its collider: the engine stand-in sends no physics messages, so the host calls it.
+    public void OnTriggerEnter(Collider other)
     {
         if (itemScript) itemScript.ActivatePhysicsTrigger(other);
     }
