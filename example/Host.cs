@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Linq;
 using GameNetcodeStuff;
 using LootMod;
+using Unity.Netcode;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -154,6 +155,12 @@ public static class Host
             case "wait":
                 if (a.Length < 2) return "wait <seconds>";
                 Wait(F(a[1]));
+                return null;
+            case "client":
+                NetworkManager.Singleton.StartClient();
+                return null;
+            case "host":
+                NetworkManager.Singleton.StartHost();
                 return null;
             case "save":
                 GameNetworkManager.Instance.SaveItemsInShip();

@@ -126,6 +126,9 @@ public class Talker : MonoBehaviour
     private void Update()
     {
         HostTimer();
+        // The muffling is only for the pocket: take the filter off whenever the fish is out of it
+        var lp = GetComponent<AudioLowPassFilter>();
+        if (lp && lp.enabled && grab && !grab.isPocketed) lp.enabled = false;
         // Only on the frame it becomes held, so the mouth moves with the pickup clip once.
         if (grab && grab.isHeld && !wasHeld && set?.pickup) Mouth(set.pickup);
         wasHeld = grab && grab.isHeld;

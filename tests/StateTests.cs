@@ -25,9 +25,9 @@ public class StateTests
 
     static void AsClient(Action act)
     {
-        NetworkManager.Singleton.StartClient();
+        Do("client");
         try { act(); }
-        finally { NetworkManager.Singleton.StartHost(); ItemNet.RegisterAll(); }
+        finally { Do("host"); ItemNet.RegisterAll(); }
     }
 
     static void Deliver(string msg, ulong to, ulong id, Vector3 v)
@@ -81,15 +81,14 @@ public class StateTests
         Do("release");
         Assert.False(audio.isPlaying);
 
-        Do("drop", "wait 1", "save", "load", $"grab {Host.Items().Length}");
+        Do("drop", "wait 1", "save", "load");
         can = Last;
         var sent = new List<(ulong id, Vector3 v)>();
         AsClient(() =>
         {
-            can.NetworkObject.ChangeOwnership(1);
             NetworkManager.Singleton.CustomMessagingManager.RegisterNamedMessageHandler("Scrapalooza.Tank",
                 (_, r) => { r.ReadValueSafe(out ulong id); r.ReadValueSafe(out Vector3 v); sent.Add((id, v)); });
-            Do("use", "wait 1", "release");
+            Do($"grab {Host.Items().Length}", "use", "wait 1", "release");
         });
         can.NetworkObject.ChangeOwnership(0);
         Assert.Equal(can.NetworkObjectId, sent.Single().id);
@@ -149,6 +148,8 @@ public class StateTests
         Engine.Printed.Clear();
         Assert.True(Until(() => World.Said(": talk"), 181));
         Assert.Contains(Engine.Printed, l => l.Contains(": talk") && l.EndsWith("(muffled) vol 0.6"));
+        Do("equip", "drop", "wait 1");
+        Assert.Contains(Engine.Printed, l => l.EndsWith(": ToyCubeDrop"));
     }
 
     [Fact]

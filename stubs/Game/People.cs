@@ -91,6 +91,8 @@ namespace GameNetcodeStuff
             g.hasHitGround = g.reachedFloorTarget = false;
             currentlyHeldObjectServer = g;
             isHoldingObject = true;
+            // The grabbing player's client owns the item, so owner-only actions run there.
+            if (IsLocal) g.NetworkObject.ChangeOwnership(NetworkManager.Singleton.LocalClientId);
             if (g.itemProperties.grabSFX) itemAudio.PlayOneShot(g.itemProperties.grabSFX);
             g.GrabItem();
             g.EquipItem();
@@ -129,7 +131,7 @@ namespace GameNetcodeStuff
 
         public void InteractLeftRight(bool right)
         {
-            if (currentlyHeldObjectServer) currentlyHeldObjectServer.ItemInteractLeftRight(right);
+            if (currentlyHeldObjectServer && equippedUsableItemQE) currentlyHeldObjectServer.ItemInteractLeftRight(right);
         }
 
         public void PocketHeld()
