@@ -69,8 +69,14 @@ public class GrabbableObject : NetworkBehaviour
     AudioSource audioSource;
 
     protected AudioSource Audio => audioSource ? audioSource : audioSource = GetComponent<AudioSource>();
-    protected bool HeldByLocal => playerHeldBy && GameNetworkManager.Instance && playerHeldBy == GameNetworkManager.Instance.localPlayerController;
+    protected bool HeldByLocal => playerHeldBy && playerHeldBy.IsLocal;
     protected string ItemName => itemProperties ? itemProperties.itemName : name;
+
+    // One of the clips, picked at random, when there are any and a source to play them on.
+    protected static void PlayRandom(AudioSource src, AudioClip[] clips)
+    {
+        if (clips != null && clips.Length > 0 && src) src.PlayOneShot(clips[Random.Range(0, clips.Length)]);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Start()

@@ -104,8 +104,8 @@ public class Shovel : GrabbableObject
         }
         Engine.Print($"{holder.playerUsername} swings {ItemName}: " + (names.Count > 0 ? "hits " + string.Join(", ", names) : "hits nothing"));
         var src = shovelAudio ? shovelAudio : Audio;
-        if (swingSFX != null && swingSFX.Length > 0 && src) src.PlayOneShot(swingSFX[Random.Range(0, swingSFX.Length)]);
-        if (landed && hitSFX != null && hitSFX.Length > 0 && src) src.PlayOneShot(hitSFX[Random.Range(0, hitSFX.Length)]);
+        PlayRandom(src, swingSFX);
+        if (landed) PlayRandom(src, hitSFX);
     }
 }
 
@@ -124,7 +124,7 @@ public class FlashlightItem : GrabbableObject
         if (!buttonDown) return;
         Switch(!isOn);
         var src = flashlightAudio ? flashlightAudio : Audio;
-        if (flashlightClips != null && flashlightClips.Length > 0 && src) src.PlayOneShot(flashlightClips[Random.Range(0, flashlightClips.Length)]);
+        PlayRandom(src, flashlightClips);
     }
 
     public override void UseUpBatteries()
@@ -206,7 +206,7 @@ public class SoccerBallProp : GrabbableObject
         kicked = true;
         Engine.Print($"{kicker.playerUsername} kicks {ItemName}");
         var src = soccerBallAudio ? soccerBallAudio : Audio;
-        if (hitBallSFX != null && hitBallSFX.Length > 0 && src) src.PlayOneShot(hitBallSFX[Random.Range(0, hitBallSFX.Length)]);
+        PlayRandom(src, hitBallSFX);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

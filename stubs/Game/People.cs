@@ -73,7 +73,7 @@ namespace GameNetcodeStuff
             Engine.Print($"{playerUsername} is {(enable ? "" : "no longer ")}critically injured");
         }
 
-        bool IsLocal => GameNetworkManager.Instance && GameNetworkManager.Instance.localPlayerController == this;
+        internal bool IsLocal => GameNetworkManager.Instance && GameNetworkManager.Instance.localPlayerController == this;
 
         // Takes the item in hand; whatever was in hand goes to the pocket first.
         public void GrabObject(GrabbableObject g)

@@ -1,5 +1,4 @@
 // Stand-in for LethalLib's network prefabs (LethalLib.Modules.NetworkPrefabs): templates that copies are spawned from.
-using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -8,7 +7,6 @@ namespace LethalLib.Modules
     public static class NetworkPrefabs
     {
         static GameObject holder;
-        static readonly List<GameObject> prefabs = new();
 
         // The template lives under one inactive holder, so its components only run in spawned copies.
         public static GameObject CreateNetworkPrefab(string name)
@@ -21,7 +19,6 @@ namespace LethalLib.Modules
             var prefab = new GameObject(name);
             prefab.transform.SetParent(holder.transform, false);
             prefab.AddComponent<NetworkObject>();
-            prefabs.Add(prefab);
             return prefab;
         }
     }

@@ -24,9 +24,8 @@ namespace UnityEngine
                 // An asset: a member-wise copy with its own arrays, lists and plain data.
                 var copy = (Object)original.MemberwiseClone();
                 copy.Register();
-                for (var t = copy.GetType(); t != typeof(Object); t = t.BaseType)
-                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (!Plain(f.FieldType)) f.SetValue(copy, CopyValue(f.GetValue(copy), map, 0));
+                foreach (var f in FieldsOf(copy.GetType()))
+                    if (!Plain(f.FieldType)) f.SetValue(copy, CopyValue(f.GetValue(copy), map, 0));
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
