@@ -179,7 +179,9 @@ public class PhoneRing : MonoBehaviour
         if (!g) g = GetComponent<GrabbableObject>();
         NetworkManager nm = NetworkManager.Singleton;
         // Only the server schedules rings, and never while the ship is in orbit.
-        if (nm == null || !nm.IsServer || StartOfRound.Instance == null || StartOfRound.Instance.inShipPhase) return;
+        if (nm == null || !nm.IsServer || StartOfRound.Instance == null) return;
+        // Orbit starts the schedule over, so the next round's first ring waits a fresh 60-180 s.
+        if (StartOfRound.Instance.inShipPhase) { next = -1; return; }
         if (!g || !g.IsSpawned || g.deactivated) return;
         // The first ring comes 60 to 180 s after the first update in a round.
         if (next < 0) next = Time.time + UnityEngine.Random.Range(60f, 180f);

@@ -185,7 +185,9 @@ public class Talker : MonoBehaviour
     private void HostTimer()
     {
         var nm = NetworkManager.Singleton;
-        if (nm is null || !nm.IsServer || StartOfRound.Instance is null || StartOfRound.Instance.inShipPhase) return;
+        if (nm is null || !nm.IsServer || StartOfRound.Instance is null) return;
+        // Orbit resets the timer too, so a fish held into the next round doesn't talk on landing.
+        if (StartOfRound.Instance.inShipPhase) { next = -1f; return; }
         if (!grab || !grab.IsSpawned || grab.deactivated || set == null || set.talk.Length == 0) return;
         // Resetting means the next pickup waits a fresh 60-180 s instead of talking at once.
         if (!grab.isHeld) { next = -1f; return; }
