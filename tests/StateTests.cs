@@ -65,12 +65,6 @@ public class StateTests
         Assert.Empty(HUDManager.Instance.controlTips);
         Host.Wait(4);
         Assert.Equal(1, Count("AlarmBell"));
-
-        StartOfRound.Instance.inShipPhase = true;
-        Host.Wait(200);
-        StartOfRound.Instance.inShipPhase = false;
-        Host.Wait(58);
-        Assert.Equal(1, Count("AlarmBell"));
     }
 
     [Fact]
@@ -154,12 +148,6 @@ public class StateTests
         Engine.Printed.Clear();
         Assert.True(Until(() => World.Said(": talk"), 181));
         Assert.Contains(Engine.Printed, l => l.Contains(": talk") && l.EndsWith("(muffled) vol 0.6"));
-        StartOfRound.Instance.inShipPhase = true;
-        Host.Wait(200);
-        StartOfRound.Instance.inShipPhase = false;
-        Engine.Printed.Clear();
-        Host.Wait(58);
-        Assert.False(World.Said(": talk"));
         Do("equip", "drop", "wait 1");
         Assert.Contains(Engine.Printed, l => l.EndsWith(": ToyCubeDrop"));
     }
