@@ -26,10 +26,10 @@ public class Drink : MonoBehaviour
     {
         grab = GetComponent<GrabbableObject>();
         audio = GetComponent<AudioSource>();
-        var tag = GetComponent<LootTag>()?.id;
+        var id = GetComponent<LootTag>()?.id;
         // An item without a tag or a table entry gets an empty code, which matches no case in
         // Apply, so drinking it only empties it.
-        effect = LootItems.Entries.FirstOrDefault(e => e.m.id == tag)?.m.drink ?? "";
+        effect = LootItems.Entries.FirstOrDefault(e => e.m.id == id)?.m.drink ?? "";
     }
 
     /// <summary>
@@ -152,7 +152,7 @@ public class Drink : MonoBehaviour
 
 // Using a held item triggers its sound, drink or phone component.
 [HarmonyPatch(typeof(GrabbableObject), nameof(GrabbableObject.ItemActivate))]
-internal static class JuiceActivatePatch
+internal static class UseActivatePatch
 {
     private static void Postfix(GrabbableObject __instance, bool buttonDown)
     {
@@ -248,9 +248,9 @@ internal static class DustPatch
         if (!tag || !Ids.Contains(tag.id) || !Extinguisher.ParticleSrc || !__instance.hasBeenHeld) return;   // items never held land clean
         // The size comes from the mesh's local bounds, ignoring scale; without a mesh, a
         // half-metre cube is assumed.
-        var mesh = __instance.GetComponent<MeshFilter>()?.sharedMesh?.bounds.size ?? Vector3.one * 0.5f;
+        var size = __instance.GetComponent<MeshFilter>()?.sharedMesh?.bounds.size ?? Vector3.one * 0.5f;
         // For example, a largest side of 1.2 gives r = 0.6; r always stays between 0.25 and 0.9.
-        var r = Mathf.Clamp(Mathf.Max(mesh.x, mesh.y, mesh.z) * 0.5f, 0.25f, 0.9f);   // the item's size sets the
+        var r = Mathf.Clamp(Mathf.Max(size.x, size.y, size.z) * 0.5f, 0.25f, 0.9f);   // the item's size sets the
                                                                                        // ring radius and particle size
         var go = UnityEngine.Object.Instantiate(Extinguisher.ParticleSrc, __instance.transform.position,
             Quaternion.Euler(-90f, 0, 0));

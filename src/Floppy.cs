@@ -82,7 +82,7 @@ public class Floppy : MonoBehaviour
         float push = Mathf.Clamp(-Vector3.Dot(la, A) * 0.02f, -maxStretch, maxStretch);
         // Damping of 0.24 ω gives a damping ratio of 0.12. At 2 Hz, ω is about 12.6 and k about
         // 158.
-        float wop = 2 * Mathf.PI * hz, k = wop * wop; float damp = 0.24f * wop;
+        float wn = 2 * Mathf.PI * hz, k = wn * wn; float damp = 0.24f * wn;
         // For example, dt = 0.05 gives 6 substeps of about 0.0083 s each.
         int steps = Mathf.CeilToInt(dt * 120f);
         float h = dt / steps;

@@ -51,18 +51,18 @@ public class LavaLamp : MonoBehaviour
         Light src = fancy && fancy.spawnPrefab ? fancy.spawnPrefab.GetComponentInChildren<Light>(true) : null;
         if (!src) { Plugin.Log.LogWarning($"{e.m.id}: Fancy lamp light not found, lava lamp stays dark"); return; }
         // Parented to the prefab, so every spawned lamp carries its own copy.
-        var l = Object.Instantiate(src.gameObject, e.prefab.transform, false);
-        l.name = "LavaLight";
+        var go = Object.Instantiate(src.gameObject, e.prefab.transform, false);
+        go.name = "LavaLight";
         // A lamp with no centre entry gets its light at the prefab origin.
-        l.transform.localPosition = Centre.GetValueOrDefault(e.m.id, Vector3.zero);
-        l.transform.localRotation = Quaternion.identity;
-        l.transform.localScale = Vector3.one;
-        Light L = l.GetComponent<Light>();
-        L.color = LavaColor;
-        L.enabled = true;
-        L.type = LightType.Point;   // round pool, no lens
-        L.cookie = null;
-        L.shadows = LightShadows.None;
+        go.transform.localPosition = Centre.GetValueOrDefault(e.m.id, Vector3.zero);
+        go.transform.localRotation = Quaternion.identity;
+        go.transform.localScale = Vector3.one;
+        Light lavaLight = go.GetComponent<Light>();
+        lavaLight.color = LavaColor;
+        lavaLight.enabled = true;
+        lavaLight.type = LightType.Point;   // round pool, no lens
+        lavaLight.cookie = null;
+        lavaLight.shadows = LightShadows.None;
     }
 
     private void Start()

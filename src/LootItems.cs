@@ -155,16 +155,16 @@ static class LootItems
                 grab = old;
                 break;
             case "explosive":
-                var arse = prefab.AddComponent<StunGrenadeItem>();
-                arse.explodeOnCollision = false;
-                arse.dontRequirePullingPin = true;
-                arse.chanceToExplode = 100f;
-                arse.spawnDamagingShockwave = false;
-                arse.DestroyGrenade = false;
+                var explosive = prefab.AddComponent<StunGrenadeItem>();
+                explosive.explodeOnCollision = false;
+                explosive.dontRequirePullingPin = true;
+                explosive.chanceToExplode = 100f;
+                explosive.spawnDamagingShockwave = false;
+                explosive.DestroyGrenade = false;
                 prefab.AddComponent<ExplosiveHit>();
-                arse.throwString = "Throw : [LMB]";
-                arse.itemAudio = audio;
-                grab = arse;
+                explosive.throwString = "Throw : [LMB]";
+                explosive.itemAudio = audio;
+                grab = explosive;
                 break;
             case "whoopie":
                 var wc = prefab.AddComponent<WhoopieCushionItem>();

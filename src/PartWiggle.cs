@@ -97,11 +97,11 @@ namespace LootMod
             Vector3 v = (pos - sPos[k]) / frame;
             Vector3 a = Vector3.ClampMagnitude((v - sVel[k]) / frame, 60f);   // m/s^2
             sPos[k] = pos; sVel[k] = Vector3.ClampMagnitude(v, 30f);
-            Vector3 su = new Vector3(0f, 0f, 1f);
+            Vector3 zAxis = Vector3.forward;
             // Subtracting gravity makes a resting part lean as if pulled downward.
             Vector3 local = transform.InverseTransformDirection(a - Physics.gravity);
-            Vector3 t = Vector3.Cross(su, -local) * 2f;
-            t -= su * Vector3.Dot(t, su);
+            Vector3 t = Vector3.Cross(zAxis, -local) * 2f;
+            t -= zAxis * Vector3.Dot(t, zAxis);
             // An amp or hz of 0 or less falls back to 35 degrees or 2.5 Hz.
             float maxAng = s.amp > 0f ? s.amp : 35f;
             float wn = 2f * Mathf.PI * (s.hz > 0f ? s.hz : 2.5f);
@@ -115,7 +115,7 @@ namespace LootMod
                 sOmega[k] += (k2 * (t - sTheta[k]) - c * sOmega[k]) * dt;
                 sTheta[k] += sOmega[k] * dt;
             }
-            sTheta[k] -= su * Vector3.Dot(sTheta[k], su);             // no twist around the part's own axis
+            sTheta[k] -= zAxis * Vector3.Dot(sTheta[k], zAxis);             // no twist around the part's own axis
             // Halving omega at the limit keeps the part from sticking to the clamp.
             if (sTheta[k].magnitude > maxAng) { sTheta[k] = sTheta[k].normalized * maxAng; sOmega[k] *= 0.5f; }
             float ang = sTheta[k].magnitude;

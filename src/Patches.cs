@@ -265,11 +265,11 @@ namespace LootMod
                 return true;
             }
             t.position = Vector3.Lerp(tag.path[i], tag.path[i + 1], seg - i);
-            Vector3 seg60 = tag.path[i + 1] - tag.path[i];
-            if (tag.behaviour == "throw" && seg60.sqrMagnitude > 1e-6f)
+            Vector3 step = tag.path[i + 1] - tag.path[i];
+            if (tag.behaviour == "throw" && step.sqrMagnitude > 1e-6f)
             {
                 // The step appended onto the landing spot is not flight, so it leaves the travel direction as it was.
-                if (i < tag.path.Count - 2) tag.lastDir = seg60.normalized;
+                if (i < tag.path.Count - 2) tag.lastDir = step.normalized;
                 // Only the owner checks for hits along the segment.
                 if (__instance.IsOwner) DartHit.Check(__instance, tag, tag.path[i], tag.path[i + 1]);
                 t.rotation = tag.disc

@@ -222,7 +222,7 @@ namespace LootMod
     {
         internal bool on;
         private Material[] normal;
-        private string name0;
+        private string normalName;
 
         internal void Set(bool shiny, Material[] shinyMats)
         {
@@ -232,10 +232,10 @@ namespace LootMod
             // can then restore them and never produce "Shiny Shiny".
             if (normal == null) normal = r.sharedMaterials;
             var scan = GetComponentInChildren<ScanNodeProperties>(true);
-            if (scan && name0 == null) name0 = scan.headerText;
+            if (scan && normalName == null) normalName = scan.headerText;
             on = shiny;
             r.sharedMaterials = shiny ? shinyMats : normal;
-            if (scan) scan.headerText = shiny ? "Shiny " + name0 : name0;
+            if (scan) scan.headerText = shiny ? "Shiny " + normalName : normalName;
         }
 
         internal void Sparkle()

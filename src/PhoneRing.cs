@@ -51,20 +51,20 @@ public class PhoneRing : MonoBehaviour
         c /= tris.Length;
         // Normals that cancel out fall back to straight up.
         n = n.sqrMagnitude > 0 ? n.normalized : Vector3.up;
-        var l = Object.Instantiate(src.gameObject, e.prefab.transform, false);
-        l.name = "ScreenLight";
-        l.transform.localPosition = c + n * 0.15f;
-        l.transform.localRotation = Quaternion.identity;
-        l.transform.localScale = Vector3.one;
-        Light L = l.GetComponent<Light>();
-        L.type = LightType.Point;
-        L.cookie = null;
-        L.shadows = LightShadows.None;
-        L.color = new Color(0.85f, 0.92f, 1f);
+        var go = Object.Instantiate(src.gameObject, e.prefab.transform, false);
+        go.name = "ScreenLight";
+        go.transform.localPosition = c + n * 0.15f;
+        go.transform.localRotation = Quaternion.identity;
+        go.transform.localScale = Vector3.one;
+        Light screenLight = go.GetComponent<Light>();
+        screenLight.type = LightType.Point;
+        screenLight.cookie = null;
+        screenLight.shadows = LightShadows.None;
+        screenLight.color = new Color(0.85f, 0.92f, 1f);
         // Keeps 3.5% of the fancy lamp's intensity.
-        L.intensity *= 0.035f;
-        L.range = 1.4f;
-        L.enabled = true;
+        screenLight.intensity *= 0.035f;
+        screenLight.range = 1.4f;
+        screenLight.enabled = true;
     }
 
     internal static AudioClip MakeRingtone()

@@ -14,7 +14,7 @@ internal static class ThrowQ
     internal static readonly HashSet<string> Ids = new();
 
     // The holder of a listed item, or null
-    private static PlayerControllerB QOff(GrabbableObject g)
+    private static PlayerControllerB ListedHolder(GrabbableObject g)
     {
         // Returns null for untagged, unlisted or unheld items.
         var tag = g.GetComponent<LootTag>();
@@ -110,7 +110,7 @@ internal static class ThrowQ
         /// </summary>
         private static void Prefix(GrabbableObject __instance)
         {
-            var pl = QOff(__instance);
+            var pl = ListedHolder(__instance);
             if (pl) pl.equippedUsableItemQE = false;
         }
     }
@@ -123,7 +123,7 @@ internal static class ThrowQ
         /// </summary>
         private static void Prefix(GrabbableObject __instance)
         {
-            var pl = QOff(__instance);
+            var pl = ListedHolder(__instance);
             if (pl) pl.equippedUsableItemQE = false;
         }
     }
