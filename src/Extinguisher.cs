@@ -131,7 +131,7 @@ public class Extinguisher : MonoBehaviour
                         pr.materials = mats;
                     }
                     // Cloud particles grow 2.5x in size and 1.5x in speed over the source effect.
-                    m.startSizeMultiplier *= StunTime;
+                    m.startSizeMultiplier *= 2.5f;
                     m.startSpeedMultiplier *= 1.5f;
                 }
             }

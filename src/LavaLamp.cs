@@ -74,7 +74,7 @@ public class LavaLamp : MonoBehaviour
         seed = UnityEngine.Random.value * 10f;
         LootTag t = GetComponent<LootTag>();
         if (!t || !Glass.TryGetValue(t.id, out int[] idx)) return;
-        var mats = new System.Collections.Generic.List<Material>();
+        var mats = new List<Material>();
         foreach (var r in GetComponentsInChildren<MeshRenderer>(true))
         {
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

@@ -510,8 +510,7 @@ static class LootItems
             }
         }
         // Item asset-level throw sound too
-        var vanillaItem = vanilla;
-        e.item.throwSFX = vanillaItem.throwSFX ?? e.item.throwSFX;
+        e.item.throwSFX = vanilla.throwSFX ?? e.item.throwSFX;
     }
 
     /// <summary>
@@ -556,7 +555,7 @@ static class LootItems
         e.item.holdButtonUse = vanilla.holdButtonUse;
         e.item.itemIsTrigger = vanilla.itemIsTrigger;
         e.item.toolTips = vanilla.toolTips;
-        ((GrabbableObject)laser).insertedBattery = new Battery(false, 1f);
+        laser.insertedBattery = new Battery(false, 1f);
     }
 
     /// <summary>

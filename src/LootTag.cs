@@ -10,10 +10,7 @@ using LethalLib.Modules;
 
 namespace LootMod
 {
-    // ============================================================
-    // Runtime behaviours.
-    // ============================================================
-    // ---- Identifies / extends our spawned objects ----
+    // Identifies and extends our spawned objects.
     public class LootTag : MonoBehaviour
     {
         public string id;

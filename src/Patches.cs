@@ -118,10 +118,10 @@ namespace LootMod
     internal static class ThrowArc
     {
         /// <summary>
-        /// Dt must equal the 0.02 in ThrowFlightPatch.Fly, which replays one path point per 0.02 s.
-        /// MaxTime 4 s caps the path at 201 points.
+        /// ThrowFlightPatch.Fly replays one path point per Dt. MaxTime 4 s caps the path at 201 points.
         /// </summary>
-        const float Speed = 13f, Gravity = 18f, Dt = 0.02f;
+        const float Speed = 13f, Gravity = 18f;
+        internal const float Dt = 0.02f;
         const float MaxTime = 4f;
         const int Mask = 268437761;
 
@@ -250,9 +250,8 @@ namespace LootMod
             }
             __instance.hasHitGround = true;
             tag.flightTime += Time.deltaTime;
-            // With this divisor equal to ThrowArc.Dt, the item moves at the simulated speed in
-            // real time.
-            float seg = tag.flightTime / 0.02f;
+            // Dividing by ThrowArc.Dt moves the item at the simulated speed in real time.
+            float seg = tag.flightTime / ThrowArc.Dt;
             int i = Mathf.FloorToInt(seg);
             // Past the last segment, the item snaps to dest and flight state is cleared.
             if (i >= tag.path.Count - 1)

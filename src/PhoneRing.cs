@@ -165,7 +165,7 @@ public class PhoneRing : MonoBehaviour
         PlayerControllerB me = GameNetworkManager.Instance ? GameNetworkManager.Instance.localPlayerController : null;
         // Only the local player holding the phone in hand gets the tip.
         if (!g || !me || g.playerHeldBy != me || g.isPocketed || !HUDManager.Instance) return;
-        HUDManager.Instance.ChangeControlTipMultiple(ringing != null ? new[] { "Hang up : [LMB]" } : System.Array.Empty<string>(), holdingItem: true, itemProperties: g.itemProperties);
+        HUDManager.Instance.ChangeControlTipMultiple(ringing != null ? new[] { "Hang up : [LMB]" } : Array.Empty<string>(), holdingItem: true, itemProperties: g.itemProperties);
     }
 
     /// <summary>
