@@ -710,7 +710,7 @@ static class LootItems
         Extinguisher.SprayClip = FindClip("WeedKillerSpray", "extinguisher") ?? FindClip("SpraySpraycan", "extinguisher");
         Extinguisher.EmptyClip = FindClip("WeedKillerEmpty", "extinguisher") ?? FindClip("SprayEmpty", "extinguisher");
         UseSound.Squeak = FindClip("PlushieSqueeze", "squeeze");
-        PhoneRing.HangUpClip = FindClip("RemoteClick", "phone") ?? FindClip("SmallClick", "phone") ;
+        PhoneRing.HangUpClip = FindClip("RemoteClick", "phone") ?? FindClip("SmallClick", "phone");
         // Borrowed from the whoopie cushion.
         UseSound.Farts = Get("Whoopie cushion")?.spawnPrefab
             ?.GetComponent<WhoopieCushionItem>()?.fartAudios ?? new AudioClip[0];

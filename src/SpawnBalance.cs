@@ -57,9 +57,9 @@ namespace LootMod
             var w = Weights(tilted, N * Share / (1 - Share), A, out var lam, out var avg);
             // Non-fixed entries with spawnScale 0 or less get weight 0, so they don't spawn.
             foreach (var e in by.Values.Where(e => e.spawnScale <= 0 && !(e.m.fixedWeight > 0))) w[e] = 0;
-            // The moon's average is compared in the same 0.4-scaled units as fixedMinAvg and the
-            // log.
-            foreach (var e in fixedOurs) w[e] = A * 0.4f >= e.m.fixedMinAvg ? e.m.fixedWeight : 0;
+            // The moon's average is compared in the same ScrapMult-scaled units as fixedMinAvg and
+            // the log.
+            foreach (var e in fixedOurs) w[e] = A * Plugin.ScrapMult >= e.m.fixedMinAvg ? e.m.fixedWeight : 0;
             var total = 0;
             foreach (var kv in w)
             {
@@ -73,8 +73,8 @@ namespace LootMod
                 else if (n > 0) level.spawnableScrap.Add(new SpawnableItemWithRarity(kv.Key.item, n));
                 total += n;
             }
-            Plugin.Log.LogInfo($"spawn balance {level.PlanetName}: others {N:0} (avg ${A * 0.4f:0.0}) -> ours {total} " +
-                $"(avg ${avg * 0.4f:0.0}, tilt {lam:+0.00;-0.00}, {total / (total + N):0%} of picks)");
+            Plugin.Log.LogInfo($"spawn balance {level.PlanetName}: others {N:0} (avg ${A * Plugin.ScrapMult:0.0}) -> ours {total} " +
+                $"(avg ${avg * Plugin.ScrapMult:0.0}, tilt {lam:+0.00;-0.00}, {total / (total + N):0%} of picks)");
         }
 
         // Waterfilling: w(v) = A0·e^(lam·(v-A)/A), free items proportional to their counts, every
